@@ -86,8 +86,6 @@ namespace CrtVDir_IIS7
 			catch (InvalidAliasNameException error)
 			{
 				System.Console.WriteLine(error.Message);
-				// Only the alias checks give nonzero exit codes; every other failure prints its
-				// message and exits 0.
 				return ERROR_INVALID_ALIASNAME;
 			}
 			catch (AliasExistWithDifferentName error)
@@ -98,10 +96,12 @@ namespace CrtVDir_IIS7
 			catch (ApplicationException error)
 			{
 				System.Console.WriteLine(error.Message);
+				return 1;
 			}
 			catch (System.Exception error)
 			{
 				System.Console.WriteLine(error.Message);
+				return 1;
 			}
 
 			return 0;

@@ -145,11 +145,11 @@ namespace CrtVDir_IIS7.Tests
 		}
 
 		[Fact]
-		public void NonNumericPermissionsPrintTheErrorAndChangeNothing()
+		public void NonNumericPermissionsFailAndChangeNothing()
 		{
 			byte[] before = File.ReadAllBytes(configPath);
 
-			Assert.Equal(0, Run("CD", "/srv/app", "app", "abc"));
+			Assert.Equal(1, Run("CD", "/srv/app", "app", "abc"));
 
 			Assert.Contains("'abc'", output);
 			Assert.Equal(before, File.ReadAllBytes(configPath));
