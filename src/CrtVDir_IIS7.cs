@@ -25,11 +25,11 @@ namespace CrtVDir_IIS7
 	{
 		#region Constants
 
-		private const int ERROR_INVALID_ALIASNAME = -999;
 		/// <summary>
-		/// Also the values returned by WebManager.ValidateAliasName; both must stay in step.
+		/// Exit codes of VD, also returned by WebManager.ValidateAliasName.
 		/// </summary>
-		private const int ERROR_ALIAS_EXIST_DIFF_NAME = -888;
+		internal const int ERROR_INVALID_ALIASNAME = -999;
+		internal const int ERROR_ALIAS_EXIST_DIFF_NAME = -888;
 
 		#endregion
 

@@ -177,7 +177,7 @@ namespace CrtVDir_IIS7
 		protected internal int ValidateAliasName(String aliasname, String VirDirectoryPath, String TempDirPath)
 		{
 			// Reject before the null check below, so a null alias throws here rather than being
-			// skipped; -999 must match ERROR_INVALID_ALIASNAME in CrtVDir_IIS7.
+			// skipped.
 			if (aliasname.Contains(FORWARDSLASH) ||
 				aliasname.Contains("\\") ||
 				aliasname.Contains("?") ||
@@ -195,7 +195,7 @@ namespace CrtVDir_IIS7
 				aliasname.Contains(">") ||
 				aliasname.Contains("*"))
 			{
-				return -999;
+				return CrtVDir_IIS7.ERROR_INVALID_ALIASNAME;
 			}
 
 			// Validate the virtual directory alias name
@@ -229,9 +229,7 @@ namespace CrtVDir_IIS7
 						stream.Write(aliasname + " -> " + virPath + "*");
 						stream.Close();
 
-						// Must match ERROR_ALIAS_EXIST_DIFF_NAME in CrtVDir_IIS7, which turns it
-						// into the process exit code.
-						return -888;
+						return CrtVDir_IIS7.ERROR_ALIAS_EXIST_DIFF_NAME;
 					}
 				}
 			}
