@@ -62,7 +62,7 @@ namespace CrtVDir_IIS7
 		private bool isapiCgiAllowed;
 		private String AliasName;
 		private String VirtualDirectoryPath;
-		private String TempdirectoryPath;
+		private String LogFilePath;
 
 		#endregion
 
@@ -131,7 +131,7 @@ namespace CrtVDir_IIS7
 				case opType.VALIDATE_ALIAS_NAME:
 					try
 					{
-						retValue = webManager.ValidateAliasName(AliasName, VirtualDirectoryPath, TempdirectoryPath);
+						retValue = webManager.ValidateAliasName(AliasName, VirtualDirectoryPath, LogFilePath);
 
 						if (retValue == ERROR_INVALID_ALIASNAME)
 							throw new InvalidAliasNameException("There are invalid characters in the alias name");
@@ -235,7 +235,7 @@ namespace CrtVDir_IIS7
 									case 4:
 										AliasName = args[1];
 										VirtualDirectoryPath = args[2];
-										TempdirectoryPath = args[3];										
+										LogFilePath = args[3];										
 										bretVal = true;
 										break;
 								}

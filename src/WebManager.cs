@@ -173,8 +173,8 @@ namespace CrtVDir_IIS7
 		/// </summary>
 		/// <param name="aliasname">aliasname string.</param>
 		/// <param name="VirDirectoryPath">VirDirectoryPath string.</param>
-		/// <param name="TempDirPath">TempDirPath string.</param>
-		protected internal int ValidateAliasName(String aliasname, String VirDirectoryPath, String TempDirPath)
+		/// <param name="LogFilePath">LogFilePath string.</param>
+		protected internal int ValidateAliasName(String aliasname, String VirDirectoryPath, String LogFilePath)
 		{
 			// Reject before the null check below, so a null alias throws here rather than being
 			// skipped.
@@ -222,7 +222,7 @@ namespace CrtVDir_IIS7
 					{
 						// Appends in UTF-16 so repeated checks accumulate entries, each written as
 						// "alias -> path*" with the leading slash stripped, e.g. "app -> C:\old*".
-						System.IO.TextWriter stream = new System.IO.StreamWriter(TempDirPath, true,
+						System.IO.TextWriter stream = new System.IO.StreamWriter(LogFilePath, true,
 							System.Text.Encoding.Unicode);
 						if (aliasname.StartsWith(FORWARDSLASH))
 							aliasname = aliasname.Remove(0, 1);
