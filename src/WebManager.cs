@@ -217,8 +217,7 @@ namespace CrtVDir_IIS7
 				if (virDir != null)
 				{
 					String virPath = virDir.PhysicalPath;
-					bool eq = virPath.Equals(VirDirectoryPath, StringComparison.InvariantCultureIgnoreCase);
-					if (!eq)
+					if (!virPath.Equals(VirDirectoryPath, StringComparison.InvariantCultureIgnoreCase))
 					{
 						// Appends in UTF-16 so repeated checks accumulate entries, each written as
 						// "alias -> path*" with the leading slash stripped, e.g. "app -> C:\old*".
@@ -294,10 +293,7 @@ namespace CrtVDir_IIS7
 			ConfigurationSection configSection =
 				appHostConfig.GetSection("system.webServer/security/isapiCgiRestriction");
 
-			ConfigurationElementCollection configElementCol =
-				configSection.GetCollection();
-
-			return configElementCol;
+			return configSection.GetCollection();
 		}
 
 		// get the isapi/cgi config element
@@ -330,7 +326,6 @@ namespace CrtVDir_IIS7
 		// gets the virtual directory collection
 		private VirtualDirectoryCollection GetVirtualDirectoryCollection()
 		{
-			VirtualDirectoryCollection virDirCol = null;
 			// Always uses the site's first application, so virtual directories are added under its
 			// root application.
 			Application app = serverManager.Sites[DEF_WEB_SITE].Applications[0];
@@ -338,9 +333,7 @@ namespace CrtVDir_IIS7
 			if (app == null)
 				throw new ApplicationException("Exception in getting the Default Web Site");
 
-			virDirCol = app.VirtualDirectories;
-
-			return virDirCol;
+			return app.VirtualDirectories;
 		}
 
 		// gets the virtual directory
